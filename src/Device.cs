@@ -392,7 +392,7 @@ namespace CVABackEnd
             }
             else
             {
-                Link = new DeviceLinkTCP("203.0.113.4,2000");
+                Link = new DeviceLinkTCP(System.Configuration.ConfigurationManager.AppSettings["WiFiLink"] ?? "203.0.113.4,2000");
             }
             Connected = (Link.Connect() == (int)DeviceConnectionError.NoError);
             return Connected;

@@ -15,6 +15,12 @@ namespace CVABackEnd
         TCP
     }
 
+    public enum DeviceConnectionError
+    {
+        Failed,
+        NoError
+    }
+
     public enum TokenOption
     {
        Base,
