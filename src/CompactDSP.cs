@@ -338,9 +338,8 @@ namespace CVABackEnd
 
 			for(int index=0; index < result.Length; index++)
 			{
-				// Only real parts are kept, divided by the input array length, which matches the
-				// FFT length only when aOffset is 0 and aLength is the whole array.
-				result[index]=time[index*2]/aTimeData.Length;
+				// Only real parts are kept, divided by the FFT length.
+				result[index]=time[index*2]/aLength;
 			}
 
 			return result;

@@ -440,9 +440,8 @@ namespace CVABackEnd
             string command;
 
             // Converts seconds into device ticks of 0.38 microseconds each. Example: 10 s gives
-            // 10*1000000*100/38 = 26315789. The intermediate product overflows int once seconds
-            // exceeds 21.
-            int ticks = seconds * 1000000 * 100 / 38;
+            // 10*1000000*100/38 = 26315789. Computed in long, as the product passes int from 22 s.
+            long ticks = seconds * 1000000L * 100 / 38;
 
             command = "000000001E," + ticks.ToString("X8") + ",00000000,00000000,";
 
@@ -454,12 +453,8 @@ namespace CVABackEnd
 
         public void PlotSpectrum(System.Windows.Forms.PictureBox pictureBox)
         {
-            int Color = 0;
-            // Plots a single-element placeholder array. Use the overload that takes samples to
-            // plot real data.
-            Plotting.PlotSpectrum(pictureBox, false, System.Drawing.Color.Blue, false,
-                                 System.Drawing.Color.Green, ref Color, new double[1], 0, 21, 42,
-                                 System.Drawing.Color.Black, 1.0);
+            // Plots the device's own spectrum.
+            PlotSpectrum(pictureBox, GetSpectrum());
         }
 
         public void PlotTimeWave(System.Windows.Forms.PictureBox pictureBox, double[] samples)

@@ -206,6 +206,9 @@ namespace CVABackEnd
 		{
 			try
 			{
+				// if count = 0 return as much as we have in queue, as the serial link does
+				if (count == 0)
+					count = Port.Available;
 				return Port.Receive(buffer, offset, count, System.Net.Sockets.SocketFlags.None);
 			}
 			catch
@@ -235,20 +238,20 @@ namespace CVABackEnd
 
 	public class DriverException : ApplicationException
 	{
-		public ExceptionEnum Status { get; private set; }
+		public Enumerations.ExceptionEnum Status { get; private set; }
 
-		public DriverException( ExceptionEnum status )
+		public DriverException( Enumerations.ExceptionEnum status )
 		{
 			this.Status = status;
 		}
 
-		public DriverException( ExceptionEnum status, string message )
+		public DriverException( Enumerations.ExceptionEnum status, string message )
 			: base( message )
 		{
 			this.Status = status;
 		}
 
-		public DriverException( ExceptionEnum status, string message, Exception innerException )
+		public DriverException( Enumerations.ExceptionEnum status, string message, Exception innerException )
 			: base( message, innerException )
 		{
 			this.Status = status;

@@ -169,21 +169,22 @@ namespace CVABackEnd
     {
         public const int FrontEndSamplingFrequency = 76800;  // 76.8 kHz
         /// <summary>
-        /// Shorter durations map to more samples: 100 ms gives 65536, 500 ms gives 32768 and 1000
-        /// ms gives 8192. Any value not listed falls back to the 100 ms count.
+        /// Longer durations map to more samples at FrontEndSamplingFrequency: 100 ms gives 8192,
+        /// 500 ms gives 32768 and 1000 ms gives 65536. Any value not listed falls back to the 100
+        /// ms count.
         /// </summary>
         public static int OverallDurationToSamples(OverallDurationOption option)
         {
             switch (option)
             {
                 case OverallDurationOption.MS_100:
-                    return 1 << 16;
+                    return 1 << 13;
                 case OverallDurationOption.MS_500:
                     return 1 << 15;
                 case OverallDurationOption.MS_1000:
-                    return 1 << 13;
-                default:
                     return 1 << 16;
+                default:
+                    return 1 << 13;
             }
         }
 

@@ -29,6 +29,8 @@ namespace CVABackEnd.Tests
 			Assert.False(device.PowerSaving);
 			Assert.True(device.StartStayingAlive(10));
 			Assert.Equal(26315789, Next(4)[0x1E]);
+			device.StartStayingAlive(30);
+			Assert.Equal(78947368, Next(5)[0x1E]);
 			device.Disconnect();
 		}
 

@@ -42,6 +42,11 @@ namespace CVABackEnd.Tests
 			Assert.Equal(2 * Math.Sqrt(2), magnitude[8], 9);
 			Assert.Equal(magnitude, CompactDSP.SimpleProcess(x, 0, 256, Enumerations.WindowEnum.Rectangular));
 			Assert.Equal(Math.Sqrt(2), CompactDSP.TimeToMagnitude(x, Enumerations.WindowEnum.Hanning)[8], 9);
+			// Flip of the first half comes back as that half
+			double[] flipped = CompactDSP.Flip(x, 0, 128, Enumerations.WindowEnum.Rectangular);
+			Assert.Equal(128, flipped.Length);
+			for (int i = 0; i < 128; i++)
+				Assert.Equal(x[i], flipped[i], 9);
 			Assert.Equal(0.54, CompactDSP.Window(Enumerations.WindowEnum.Hamming, 64, 256), 9);
 		}
 

@@ -22,6 +22,29 @@ namespace CVABackEnd.Tests
 		}
 
 		[Fact]
+		public void WiFiPassThrough()
+		{
+			Device device = StandIn.Connected();
+			Assert.False(device.IssueRequestWiFiPassThru(""));
+			Assert.True(device.IssueRequestWiFiPassThru("get wlan\r"));
+			StandIn.WaitFor(() => device.PollResponseWiFiPassThruString() == "get wlan\r");
+			device.WriteString("show rssi\r");
+			StandIn.WaitFor(() => device.ReadString() == "show rssi\r");
+			device.Disconnect();
+		}
+
+		[Fact]
+		public void DriverExceptionCarriesStatus()
+		{
+			var inner = new System.Exception("open");
+			var error = new DriverException(Enumerations.ExceptionEnum.FailedToOpenDevice, "no device", inner);
+			Assert.Equal(Enumerations.ExceptionEnum.FailedToOpenDevice, error.Status);
+			Assert.Same(inner, error.InnerException);
+			Assert.Equal(Enumerations.ExceptionEnum.CollectionFailedAfterRetriesExceededEx,
+						 new DriverException(Enumerations.ExceptionEnum.CollectionFailedAfterRetriesExceededEx).Status);
+		}
+
+		[Fact]
 		public void UsbConnectAndCollect()
 		{
 			string libraryEnd, deviceEnd;

@@ -24,6 +24,13 @@ namespace CVABackEnd.Tests
 			Assert.Equal(amplitude, device.Property(3), 3);
 			Assert.Equal(Math.Sqrt(2), device.Property(4), 3);
 			device.Disconnect();
+
+			// the device's own spectrum: its peak, bin 64 of 1601, is the highest point of the plot
+			PictureBox box = new PictureBox { ClientSize = new Size(800, 100) };
+			device.PlotSpectrum(box);
+			int[] top = Enumerable.Range(0, 800).Select(x => Rows(box, x).DefaultIfEmpty(100).Min()).ToArray();
+			Assert.Equal(799 * 64 / 1600, Array.IndexOf(top, top.Min()));
+			Assert.InRange(top.Min(), 72, 74);   // 0.259 on the 0..1 scale
 		}
 
 		// the columns of the image that hold the colour
@@ -32,6 +39,12 @@ namespace CVABackEnd.Tests
 			Bitmap bitmap = (Bitmap)box.Image;
 			return Enumerable.Range(0, bitmap.Width).Where(x => Enumerable.Range(0, bitmap.Height)
 				.Any(y => bitmap.GetPixel(x, y).ToArgb() == color.ToArgb())).ToArray();
+		}
+
+		static int[] Rows(PictureBox box, int x)
+		{
+			Bitmap bitmap = (Bitmap)box.Image;
+			return Enumerable.Range(0, bitmap.Height).Where(y => bitmap.GetPixel(x, y).ToArgb() == Color.Black.ToArgb()).ToArray();
 		}
 
 		[Fact]

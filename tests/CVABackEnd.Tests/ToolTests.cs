@@ -19,6 +19,15 @@ namespace CVABackEnd.Tests
 		}
 
 		[Fact]
+		public void OverallDurationsAtTheFrontEndRate()
+		{
+			Assert.Equal(8192, Tools.OverallDurationToSamples(OverallDurationOption.MS_100));
+			Assert.Equal(32768, Tools.OverallDurationToSamples(OverallDurationOption.MS_500));
+			Assert.Equal(65536, Tools.OverallDurationToSamples(OverallDurationOption.MS_1000));
+			Assert.Equal(8192, Tools.OverallDurationToSamples((OverallDurationOption)7));
+		}
+
+		[Fact]
 		public void EnumerationValues()
 		{
 			Assert.Equal(75, Enumerations.OverlapValue(Enumerations.OverlapEnum.Overlap_75));
