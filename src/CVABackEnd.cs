@@ -256,6 +256,15 @@ namespace CVABackEnd
 
 		public BackEndMessage()
 		{
+			Properties=new Property[Enum.GetValues(typeof(PropertyOption)).Length];
+			for(int index=0; index < Properties.Length; index++)
+			{
+				Properties[index]=new Property { Name=((PropertyOption) index).ToString() };
+			}
+			Status=new Status();
+			Overall=new Overall();
+			TimeWave=new Trace();
+			Spectrum=new Trace();
 		}
 
 		public Property Property(PropertyOption propertyOption)
@@ -305,6 +314,8 @@ namespace CVABackEnd
 
 		public BackEnd()
 		{
+			Device=new Device();
+			BackEndMessage=new BackEndMessage();
 		}
 
     public BackEndMessage NewMessage
@@ -329,8 +340,39 @@ namespace CVABackEnd
 
 		public void PortalSet(BackEndMessage message)
 		{
-			// Device must have been assigned first, or this throws a null reference.
-			Device.Collect(new Request(message));
+			BackEndMessage=message;
+
+			// connect over Wi-Fi when not connected
+
+			if(!Device.Connected && !Device.Connect(false, ""))
+			{
+				message.Status.OperatingState=Status.OperatingStateOption.Fatal;
+				message.Status.Text="The device could not be reached";
+				return;
+			}
+
+			Request request=new Request(message);
+			Device.Collect(request);
+
+			if(Device.TimedOut)
+			{
+				message.Status.OperatingState=Status.OperatingStateOption.Fatal;
+				message.Status.Text="The collection timed out";
+				return;
+			}
+
+			// results
+
+			if(request.Collection == CollectionOption.Overall)
+			{
+				message.Overall=Device.Overall;
+			}
+			else
+			{
+				message.TimeWave.Data=Device.TimeWave;
+				message.Spectrum.Data=Device.Spectrum;
+			}
+			message.Status.OperatingState=Status.OperatingStateOption.Complete;
 		}
 
 	}; // class BackEnd

@@ -56,6 +56,8 @@ namespace CVABackEnd
 
         public double[] ScaledSamples { get; set; }
         public double[] Spectrum { get; set; }
+        public double[] TimeWave { get; set; }
+        public Overall Overall { get; set; }
         public double TimeSeriesRMS { get; set; }
         public double TimeSeriesPeak { get; set; }
 
@@ -876,9 +878,68 @@ namespace CVABackEnd
             }
         }
 
+        /// <summary>
+        /// One acquisition polled the way a front end polls it. False, with TimedOut set, when the
+        /// device gave up.
+        /// </summary>
+        public bool Acquire()
+        {
+            Request();
+            while (Complete() != -1)
+            {
+                if (HasTimedOut())
+                {
+                    TimedOut = true;
+                    return (false);
+                }
+                System.Threading.Thread.Sleep(1);
+            }
+            GetScaledSamples();
+            return (true);
+        }
+
+        // RMS, peak and crest factor of the wave, from the entry rms on
+        private void SetOverall(Overall.ValueOption rms, double[] wave)
+        {
+            Overall.Values[(int)rms] = Tools.RMS(wave);
+            Overall.Values[(int)rms + 1] = Tools.PeakAbsoluteValue(wave);
+            Overall.Values[(int)rms + 2] = Overall.Values[(int)rms + 1] / Overall.Values[(int)rms];
+        }
+
         public void CollectOverall(Request request)
         {
-            Tools.OverallDurationToSamples(request.OverallDuration);
+            int count = Tools.OverallDurationToSamples(request.OverallDuration);
+            bool single = (request.OverallSingleMeasSelect == OverallSingleMeasSelectOption.Yes);
+            Overall = new Overall();
+
+            // A, V and D from one acquisition, autoranged
+            if (!single || request.OverallSingleMeasType != OverallSingleMeasTypeOption.E)
+            {
+                ConfigureRequest(0, 0, count, false, false, 0, 0, false, AutorangeGainIndex);
+                if (!Acquire())
+                {
+                    return;
+                }
+                double[][] waves = { ScaledSamples, CompactDSP.Integrate(ScaledSamples, SampleRate, 10.0, 1),
+                                     CompactDSP.Integrate(ScaledSamples, SampleRate, 10.0, 2) };
+                for (int type = 0; type < waves.Length; type++)
+                {
+                    if (!single || (int)request.OverallSingleMeasType == type)
+                    {
+                        SetOverall(Overall.ValueOption.A_RMS + 3 * type, waves[type]);
+                    }
+                }
+            }
+
+            // E from a second acquisition through the selected enveloper
+            if (!single || request.OverallSingleMeasType == OverallSingleMeasTypeOption.E)
+            {
+                ConfigureRequest(0, 0, count, false, false, (int)request.OverallEnveloper, 0, true, AutorangeGainIndex);
+                if (Acquire())
+                {
+                    SetOverall(Overall.ValueOption.E_RMS, ScaledSamples);
+                }
+            }
         }
 
         public void CollectTrace(Request request)

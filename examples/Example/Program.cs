@@ -1,6 +1,7 @@
 // Example front end: connects to the instrument over Wi-Fi (the address in App.config), or over
 // USB when given a serial port, collects one acquisition, prints its results and saves the
-// time wave and spectrum plots as timewave.png and spectrum.png.
+// time wave and spectrum plots as timewave.png and spectrum.png; then runs one overall
+// collection through the BackEnd portal and prints its values.
 // Usage: Example.exe [SERIAL_PORT]
 using System;
 using System.Drawing;
@@ -51,6 +52,18 @@ static class Program
 		box.Image.Save("spectrum.png", ImageFormat.Png);
 		Console.WriteLine("Saved timewave.png and spectrum.png");
 		device.Disconnect();
+
+		// one overall collection through the front-end portal, over Wi-Fi
+		BackEndMessage message = BackEnd.Instance.NewMessage;
+		message.Property(PropertyOption.CollectionSelection).Selection = (int)CollectionOption.Overall;
+		message.Property(PropertyOption.DurationOverallSelection).Selection = (int)OverallDurationOption.MS_500;
+		BackEnd.Instance.Portal = message;
+		message = BackEnd.Instance.Portal;
+		Console.WriteLine("Overall collection: {0} {1}", message.Status.OperatingState, message.Status.Text);
+		for (int i = 0; i < (int)Overall.ValueOption.Count; i++)
+		{
+			Console.WriteLine("  {0,-7} {1:G5}", (Overall.ValueOption)i, message.Overall.Values[i]);
+		}
 		return 0;
 	}
 }

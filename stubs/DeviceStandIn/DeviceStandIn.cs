@@ -28,20 +28,31 @@ namespace CVABackEnd.Stubs
 		// index of the packet whose header claims more payload than a packet holds; -1 for none
 		public int SpoilPacket { get; set; } = -1;
 
+
 		// register/value pairs of every class "00" command accepted, in order
 		public List<Dictionary<int, long>> Commands { get; } = new List<Dictionary<int, long>>();
 		public byte[] FirmwareImage { get; private set; }
 		public bool FirmwareChecksumMatches { get; private set; }
 
+		TcpListener listener;
+
 		public int ListenTcp(int port)
 		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+			listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
 			Start(() =>
 			{
 				while (true)
 				{
-					TcpClient client = listener.AcceptTcpClient();
+					TcpClient client;
+					try
+					{
+						client = listener.AcceptTcpClient();
+					}
+					catch (SocketException)
+					{
+						return;
+					}
 					Start(() =>
 					{
 						NetworkStream stream = client.GetStream();
@@ -52,6 +63,12 @@ namespace CVABackEnd.Stubs
 				}
 			});
 			return ((IPEndPoint)listener.LocalEndpoint).Port;
+		}
+
+		// stops taking connections, as if no device answered
+		public void StopTcp()
+		{
+			listener.Stop();
 		}
 
 		public void ServePty(string path)

@@ -13,17 +13,18 @@ namespace CVABackEnd.Tests
 	// The one device stand-in of the test run, on the port of the Wi-Fi setting.
 	static class StandIn
 	{
+		public static readonly int Port = int.Parse(ConfigurationManager.AppSettings["WiFiLink"].Split(',')[1]);
 		public static readonly DeviceStandIn Device = Start();
 
 		static DeviceStandIn Start()
 		{
 			DeviceStandIn device = new DeviceStandIn();
-			device.ListenTcp(int.Parse(ConfigurationManager.AppSettings["WiFiLink"].Split(',')[1]));
+			device.ListenTcp(Port);
 			return device;
 		}
 
-		// a fresh stand-in state and a device connected to it over Wi-Fi
-		public static CVABackEnd.Device Connected(double frequency = 1000, double amplitude = 8000)
+		// a fresh stand-in state
+		public static void Reset(double frequency = 1000, double amplitude = 8000)
 		{
 			Device.ToneFrequency = frequency;
 			Device.ToneAmplitude = amplitude;
@@ -31,6 +32,12 @@ namespace CVABackEnd.Tests
 			Device.SpoilPacket = -1;
 			lock (Device.Commands)
 				Device.Commands.Clear();
+		}
+
+		// a fresh stand-in state and a device connected to it over Wi-Fi
+		public static CVABackEnd.Device Connected(double frequency = 1000, double amplitude = 8000)
+		{
+			Reset(frequency, amplitude);
 			CVABackEnd.Device device = new CVABackEnd.Device();
 			Assert.True(device.Connect(false, ""));
 			return device;
