@@ -527,6 +527,14 @@ namespace CVABackEnd
 				case Enumerations.WindowEnum.Rectangular:
 					result = 1.0;
 					break;
+
+				case Enumerations.WindowEnum.FlatTop:
+					// 5-term flat-top window, periodic like the others.
+					result = 0.21557895 - 0.41663158 * Math.Cos(2.0 * Math.PI * aIndex / (aSize))
+							 + 0.277263158 * Math.Cos(4.0 * Math.PI * aIndex / (aSize))
+							 - 0.083578947 * Math.Cos(6.0 * Math.PI * aIndex / (aSize))
+							 + 0.006947368 * Math.Cos(8.0 * Math.PI * aIndex / (aSize));
+					break;
 			}
 
 			// Window types not listed return 0, which blanks the data.

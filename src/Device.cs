@@ -944,6 +944,68 @@ namespace CVABackEnd
 
         public void CollectTrace(Request request)
         {
+            bool recorder = (request.TraceMode == TraceModeOption.Recorder);
+            bool spectrum = (request.Collection == CollectionOption.Spectrum) && !recorder;
+            int fMaxIndex = (int)request.TraceEndFreq;
+            // Recorder mode records TraceDuration's seconds at the rate.
+            int recorderCount = recorder ? new int[] { 0, 1, 2, 5, 10 }[(int)request.TraceDuration] * SampleRates[fMaxIndex] : 0;
+            int pgaIndex = (request.TraceFullScale == TraceFullScaleOption.Auto) ? AutorangeGainIndex
+                           : GainToIndex(new int[] { 1, 5, 20, 100 }[(int)request.TraceFullScale - 1]);
+            // E1 to E4 are enveloper 0 to 3, through the demodulator.
+            int enveloper = request.TraceMeasType - TraceMeasTypeOption.E1;
+            ConfigureRequest(fMaxIndex, 4 - (int)request.TraceLines, recorderCount, false, false,
+                             Math.Max(enveloper, 0), 0, enveloper >= 0, pgaIndex);
+
+            // V and D are integrated once and twice; a recording is handed on as it was acquired.
+            int integrations = (recorder || enveloper >= 0) ? 0 : (int)request.TraceMeasType;
+            int averages = spectrum ? 1 << (int)request.TraceAverageCount : 1;
+            Enumerations.WindowEnum window = (Enumerations.WindowEnum)Enum.Parse(typeof(Enumerations.WindowEnum),
+                                                                                 request.TraceWindow.ToString());
+            double[] power = null;
+            double[] average = null;
+            for (int n = 0; n < averages; n++)
+            {
+                if (!Acquire())
+                {
+                    return;
+                }
+                TimeWave = (integrations == 0) ? ScaledSamples : CompactDSP.Integrate(ScaledSamples, SampleRate, 10.0, integrations);
+                if (!spectrum)
+                {
+                    return;
+                }
+                int bins = CompactDSP.SpectrumLength(TimeWave.Length);
+                double[] vector = CompactDSP.FFT(TimeWave, 0, TimeWave.Length, window);
+                if (n == 0)
+                {
+                    power = new double[bins];
+                    average = new double[bins];
+                }
+                if (request.TraceAverageType == TraceAverageTypeOption.Stable)
+                {
+                    // mean power over the averages
+                    CompactDSP.AddPower(power, vector);
+                    continue;
+                }
+                double[] magnitude = CompactDSP.Magnitude(new double[bins], CompactDSP.AddPower(new double[bins], vector), 1);
+                for (int bin = 0; bin < bins; bin++)
+                {
+                    if (n == 0)
+                    {
+                        average[bin] = magnitude[bin];
+                    }
+                    else if (request.TraceAverageType == TraceAverageTypeOption.PeakHold)
+                    {
+                        average[bin] = Math.Max(average[bin], magnitude[bin]);
+                    }
+                    else
+                    {
+                        // Exponential: each new spectrum weighted 1/averages into the running one
+                        average[bin] += (magnitude[bin] - average[bin]) / averages;
+                    }
+                }
+            }
+            Spectrum = (request.TraceAverageType == TraceAverageTypeOption.Stable) ? CompactDSP.Magnitude(average, power, averages) : average;
         }
 
     }

@@ -15,7 +15,7 @@ namespace CVABackEnd
         public enum TimeAverageEnum { None, Linear };
         public enum ProcessAverageEnum { Linear, RMS, Peak_Hold, Time, DCrest, gCrest };
         public enum DetectionEnum { None, Peak_Peak, Peak, RMS };
-        public enum WindowEnum { Hanning, Hamming, Rectangular };
+        public enum WindowEnum { Hanning, Hamming, Rectangular, FlatTop };
         public enum OverlapEnum { Overlap_0, Overlap_25, Overlap_50, Overlap_75 };
         public enum DemodEnum { None, D50_200, D50_500, D100_2k, D200_1k, D200_2k, D600_2k, D1k_2k, D2k_4k, D4k_8k, D2k_5k, D2k_10k, D5k_20k };
         public enum FMaxEnum { FM_50, FM_100, FM_200, FM_500, FM_1000, FM_2000, FM_5000, FM_10000, FM_20000 };

@@ -20,6 +20,8 @@ namespace CVABackEnd.Stubs
 
 		public double ToneFrequency { get; set; }
 		public double ToneAmplitude { get; set; }
+		// added to the tone's amplitude after each acquisition
+		public double AmplitudeStep { get; set; }
 		public int BatteryRaw { get; set; } = 1000;
 		// firmware version in the low 15 bits, bit 15 set while charging
 		public int FirmwareStatus { get; set; } = 0x8123;
@@ -169,6 +171,7 @@ namespace CVABackEnd.Stubs
 					value = Math.Abs(value);
 				PutWord(data, i, (int)Math.Max(short.MinValue, Math.Min(short.MaxValue, Math.Round(value))));
 			}
+			ToneAmplitude += AmplitudeStep;
 			PutWord(data, count, BatteryRaw);
 			PutWord(data, count + 1, FirmwareStatus);
 			PutWord(data, count + 2, gain);

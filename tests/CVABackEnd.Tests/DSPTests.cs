@@ -48,6 +48,8 @@ namespace CVABackEnd.Tests
 			for (int i = 0; i < 128; i++)
 				Assert.Equal(x[i], flipped[i], 9);
 			Assert.Equal(0.54, CompactDSP.Window(Enumerations.WindowEnum.Hamming, 64, 256), 9);
+			Assert.Equal(1.0, CompactDSP.Window(Enumerations.WindowEnum.FlatTop, 128, 256), 6);
+			Assert.Equal(0.0, CompactDSP.Window(Enumerations.WindowEnum.FlatTop, 0, 256), 3);
 		}
 
 		[Fact]

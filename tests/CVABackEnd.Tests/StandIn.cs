@@ -28,6 +28,7 @@ namespace CVABackEnd.Tests
 		{
 			Device.ToneFrequency = frequency;
 			Device.ToneAmplitude = amplitude;
+			Device.AmplitudeStep = 0;
 			Device.Silent = false;
 			Device.SpoilPacket = -1;
 			lock (Device.Commands)
