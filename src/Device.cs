@@ -882,7 +882,7 @@ namespace CVABackEnd
         /// One acquisition polled the way a front end polls it. False, with TimedOut set, when the
         /// device gave up.
         /// </summary>
-        public bool Acquire()
+        private bool Acquire()
         {
             Request();
             while (Complete() != -1)

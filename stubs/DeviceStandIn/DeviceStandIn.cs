@@ -41,6 +41,8 @@ namespace CVABackEnd.Stubs
 		public int ListenTcp(int port)
 		{
 			listener = new TcpListener(IPAddress.Loopback, port);
+			// listens again on the port while earlier connections are still open
+			listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			listener.Start();
 			Start(() =>
 			{
