@@ -961,8 +961,8 @@ namespace CVABackEnd
             int averages = spectrum ? 1 << (int)request.TraceAverageCount : 1;
             Enumerations.WindowEnum window = (Enumerations.WindowEnum)Enum.Parse(typeof(Enumerations.WindowEnum),
                                                                                  request.TraceWindow.ToString());
-            double[] power = null;
-            double[] average = null;
+            double[] power = new double[CompactDSP.SpectrumLength(SampleCount)];
+            double[] average = new double[power.Length];
             for (int n = 0; n < averages; n++)
             {
                 if (!Acquire())
@@ -974,21 +974,15 @@ namespace CVABackEnd
                 {
                     return;
                 }
-                int bins = CompactDSP.SpectrumLength(TimeWave.Length);
                 double[] vector = CompactDSP.FFT(TimeWave, 0, TimeWave.Length, window);
-                if (n == 0)
-                {
-                    power = new double[bins];
-                    average = new double[bins];
-                }
                 if (request.TraceAverageType == TraceAverageTypeOption.Stable)
                 {
                     // mean power over the averages
                     CompactDSP.AddPower(power, vector);
                     continue;
                 }
-                double[] magnitude = CompactDSP.Magnitude(new double[bins], CompactDSP.AddPower(new double[bins], vector), 1);
-                for (int bin = 0; bin < bins; bin++)
+                double[] magnitude = CompactDSP.Magnitude(new double[average.Length], CompactDSP.AddPower(new double[average.Length], vector), 1);
+                for (int bin = 0; bin < average.Length; bin++)
                 {
                     if (n == 0)
                     {

@@ -22,14 +22,13 @@ namespace CVABackEnd.Stubs
 		public double ToneAmplitude { get; set; }
 		// added to the tone's amplitude after each acquisition
 		public double AmplitudeStep { get; set; }
-		public int BatteryRaw { get; set; } = 1000;
+		const int BatteryRaw = 1000;
 		// firmware version in the low 15 bits, bit 15 set while charging
-		public int FirmwareStatus { get; set; } = 0x8123;
+		const int FirmwareStatus = 0x8123;
 		// stays silent on acquisitions
 		public bool Silent { get; set; }
 		// index of the packet whose header claims more payload than a packet holds; -1 for none
 		public int SpoilPacket { get; set; } = -1;
-
 
 		// register/value pairs of every class "00" command accepted, in order
 		public List<Dictionary<int, long>> Commands { get; } = new List<Dictionary<int, long>>();

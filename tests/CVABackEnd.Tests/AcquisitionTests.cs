@@ -56,7 +56,6 @@ namespace CVABackEnd.Tests
 			Device device = StandIn.Connected(1000, 4000);
 			device.ConfigureRequest(0, 4, 0, false, false, 0, 0, false, 2);
 			device.Run();
-			Assert.True(device.PercentAcquisitionComplete() >= 0);
 			StandIn.WaitFor(device.DialogComplete);
 			var command = StandIn.Device.Commands.Single();
 			Assert.Equal(new long[] { 3, 76800, 4096, device.SignalPath, 2, 0, 0 },

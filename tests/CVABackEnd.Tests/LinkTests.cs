@@ -1,5 +1,3 @@
-using System.Linq;
-using CVABackEnd.Stubs;
 using Xunit;
 
 namespace CVABackEnd.Tests
@@ -50,7 +48,7 @@ namespace CVABackEnd.Tests
 			string libraryEnd, deviceEnd;
 			using (var socat = StandIn.PtyPair(out libraryEnd, out deviceEnd))
 			{
-				StandIn.Connected().Disconnect();
+				StandIn.Reset();
 				StandIn.Device.ServePty(deviceEnd);
 				Device device = new Device();
 				Assert.True(device.Connect(true, libraryEnd));
