@@ -595,8 +595,8 @@ namespace CVABackEnd
 
         public double[] GetSpectrum()
         {
-            // The spectrum is cached. Complete sets it to null when a new acquisition finishes, so
-            // it is recomputed once per acquisition.
+            // The spectrum is cached. Complete sets it to null when a new acquisition finishes or
+            // is given up, so it is recomputed once per acquisition.
             if (Spectrum == null)
             {
                 Spectrum = CompactDSP.SimpleProcess(ScaledSamples, 0, ScaledSamples.Length,
@@ -781,6 +781,7 @@ namespace CVABackEnd
                     ((unchecked(Environment.TickCount) - LastReceivedBytesTickCount) > StreamExhaustedTickCount))
                 {
                     ZeroSamples();
+                    Spectrum = null;
                     this.State = StateOption.ScalingComplete;
                     AcquisitionInProgress = false;
                     return (-1);

@@ -127,7 +127,7 @@ namespace CVABackEnd
 			//
 
 			if( count == 0 )
-				count = this.Port.BytesToRead;
+				count = Math.Min(this.Port.BytesToRead, buffer.Length - offset);
 		    else if (this.Port.BytesToRead < count) 
 				return 0;
 
@@ -140,9 +140,10 @@ namespace CVABackEnd
 			try
 			{
 				this.Port.Write(buffer, offset, count);
+				return count;
 			}
 			catch {}
-			// Always returns 0 whether or not the write succeeded.
+			// Returns the count written, or 0 when the write failed.
 			return 0;
 		}
 	}
@@ -190,7 +191,9 @@ namespace CVABackEnd
 				result=1;
 			}
 			catch
-			{}
+			{
+				this.Port.Close();
+			}
 
 			return result;
 		}
@@ -208,7 +211,7 @@ namespace CVABackEnd
 			{
 				// if count = 0 return as much as we have in queue, as the serial link does
 				if (count == 0)
-					count = Port.Available;
+					count = Math.Min(Port.Available, buffer.Length - offset);
 				return Port.Receive(buffer, offset, count, System.Net.Sockets.SocketFlags.None);
 			}
 			catch
@@ -230,7 +233,7 @@ namespace CVABackEnd
 				while(total < count);
 			}
 			catch {MessageBox.Show("Write threw exception");}
-			return 0;
+			return total;
 		}
 	}
 

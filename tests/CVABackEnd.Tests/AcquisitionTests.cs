@@ -95,14 +95,20 @@ namespace CVABackEnd.Tests
 		public void RejectedPacketEndsInZeroedSamples()
 		{
 			Device device = StandIn.Connected();
-			StandIn.Device.SpoilPacket = 1;
 			device.ConfigureRequest(0, 4, 0, false, false, 0, 0, false, 0);
+			Assert.True(StandIn.Collect(device));
+			device.GetScaledSamples();
+			Assert.NotEqual(0, device.GetSpectrum().Max());
+			StandIn.Device.SpoilPacket = 1;
 			Assert.True(StandIn.Collect(device));
 			Assert.True(device.Aborted);
 			Assert.Equal(5, device.PacketCount);
 			Assert.Equal(4096, device.ReceivedSamples.Length);
 			Assert.All(device.ReceivedSamples, s => Assert.Equal(0, s));
 			Assert.Equal(0, device.BatteryLevelVoltage);
+			// the spectrum of the zeroed samples, not the one of the acquisition before
+			device.GetScaledSamples();
+			Assert.Equal(0, device.GetSpectrum().Max());
 			device.Disconnect();
 		}
 

@@ -1,3 +1,4 @@
+using System.Threading;
 using Xunit;
 
 namespace CVABackEnd.Tests
@@ -28,6 +29,11 @@ namespace CVABackEnd.Tests
 			StandIn.WaitFor(() => device.PollResponseWiFiPassThruString() == "get wlan\r");
 			device.WriteString("show rssi\r");
 			StandIn.WaitFor(() => device.ReadString() == "show rssi\r");
+			// more queued than the 10000-byte read buffer: read in two parts
+			device.WriteString(new string('x', 12000) + "\r");
+			Thread.Sleep(300);
+			Assert.Equal(10000, device.ReadString().Length);
+			Assert.Equal(2001, device.ReadString().Length);
 			device.Disconnect();
 		}
 
