@@ -121,7 +121,7 @@ namespace CVABackEnd
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			// if count = 0 return as much as we have in queue
+			// if count = 0 return as much as we have in queue, as far as the buffer holds
 			//
 			// else if count > queue length then return nothing
 			//
@@ -209,7 +209,8 @@ namespace CVABackEnd
 		{
 			try
 			{
-				// if count = 0 return as much as we have in queue, as the serial link does
+				// if count = 0 return as much as we have in queue, as far as the buffer holds, as the
+				// serial link does
 				if (count == 0)
 					count = Math.Min(Port.Available, buffer.Length - offset);
 				return Port.Receive(buffer, offset, count, System.Net.Sockets.SocketFlags.None);
