@@ -191,7 +191,7 @@ namespace CVABackEnd
 
 			for (int index = 0; index < aArray.Length; index++)
 			{
-				aArray[index] *= (double)aScale;
+				aArray[index] *= aScale;
 			}
 
 			return aArray;
@@ -271,7 +271,7 @@ namespace CVABackEnd
 			{
 				// Scaled so aScale maps to full scale; results are clamped to the short range
 				// rather than wrapping.
-				v = (int)((double)aCoefficients[index] / aScale * 32768.0);
+				v = (int)(aCoefficients[index] / aScale * 32768.0);
 				if (v > 32767) v = 32767;
 				if (v < -32768) v = -32768;
 				temp[index] = (short)v;
@@ -385,8 +385,8 @@ namespace CVABackEnd
 				{
 					case 2:
 						{
-							aComplexSpectrum[index * 2] = (double)-rightOld;
-							aComplexSpectrum[index * 2 + 1] = (double)-leftOld;
+							aComplexSpectrum[index * 2] = -rightOld;
+							aComplexSpectrum[index * 2 + 1] = -leftOld;
 						}
 						break;
 					case 1:
@@ -394,8 +394,8 @@ namespace CVABackEnd
 						{
 							// One integration multiplies by -j, swapping real and imaginary parts;
 							// two integrations only negate.
-							aComplexSpectrum[index * 2] = (double)-leftOld;
-							aComplexSpectrum[index * 2 + 1] = (double)rightOld;
+							aComplexSpectrum[index * 2] = -leftOld;
+							aComplexSpectrum[index * 2 + 1] = rightOld;
 						}
 						break;
 				}
@@ -410,15 +410,15 @@ namespace CVABackEnd
 					{
 						case 2:
 							{
-								aComplexSpectrum[aComplexSpectrum.Length - index * 2] = (double)-rightOld;
-								aComplexSpectrum[aComplexSpectrum.Length - index * 2 + 1] = (double)-leftOld;
+								aComplexSpectrum[aComplexSpectrum.Length - index * 2] = -rightOld;
+								aComplexSpectrum[aComplexSpectrum.Length - index * 2 + 1] = -leftOld;
 							}
 							break;
 						case 1:
 						default:
 							{
-								aComplexSpectrum[aComplexSpectrum.Length - index * 2] = (double)-leftOld;
-								aComplexSpectrum[aComplexSpectrum.Length - index * 2 + 1] = (double)rightOld;
+								aComplexSpectrum[aComplexSpectrum.Length - index * 2] = -leftOld;
+								aComplexSpectrum[aComplexSpectrum.Length - index * 2 + 1] = rightOld;
 							}
 							break;
 					}
@@ -442,7 +442,7 @@ namespace CVABackEnd
 		{
 			for (int index = 0; index < aArray.Length; index++)
 			{
-				aArray[index] *= (double)aScale;
+				aArray[index] *= aScale;
 			}
 
 			return aArray;
@@ -560,7 +560,7 @@ namespace CVABackEnd
 
 			for (int index = 0; index < aLength; index++)
 			{
-				result[2 * index] = (double)aData[aOffset + index] * (double)Window(aWindow, index, aLength);
+				result[2 * index] = aData[aOffset + index] * Window(aWindow, index, aLength);
 				result[2 * index + 1] = 0.0;
 			}
 
@@ -622,7 +622,7 @@ namespace CVABackEnd
 			for (n = 2; nWords > n; n = mh)
 			{
 				mh = n << 1;
-				double twpi = (double)((double)aSign * Math.PI * 2.0 / n);
+				double twpi = aSign * Math.PI * 2.0 / n;
 				double wr, sr, wi;
 				double wpr;
 				double wtemp;
@@ -674,7 +674,7 @@ namespace CVABackEnd
 			double temp = 0.0;
 			for (int index = 0; index < aPower.Length; index++)
 			{
-				temp = (double)aVector[index * 2] * (double)aVector[index * 2] + (double)aVector[index * 2 + 1] * (double)aVector[index * 2 + 1];
+				temp = aVector[index * 2] * aVector[index * 2] + aVector[index * 2 + 1] * aVector[index * 2 + 1];
 				aPower[index] += N * temp;
 			}
 
@@ -692,16 +692,14 @@ namespace CVABackEnd
 		public static double SimpleAverage(double[] aData)
 		{
 			double sum = 0.0;
-			double temp;
 
 			foreach (double d in aData)
 			{
-				temp = (double)d;
-				sum += temp;
+				sum += d;
 			}
 
 			if (aData.Length != 0)
-				return (double)sum / (double)aData.Length;
+				return sum / aData.Length;
 			else
 				return 0;
 		}
@@ -745,7 +743,7 @@ namespace CVABackEnd
 		{
 			for (int index = aStart; index < aStart + aCount; index++)
 			{
-				aData[index] = (double)aValue;
+				aData[index] = aValue;
 			}
 
 			return aData;

@@ -214,9 +214,8 @@ namespace CVABackEnd
 
         public string Run()
         {
-            string result = "";
             Request();
-            return (result);
+            return ("");
         }
 
         public void IssueConfiguredRequest()
@@ -432,7 +431,7 @@ namespace CVABackEnd
 
             command += Tools.CheckDigit(command) + "\r";
             AcquisitionInProgress = false;
-            PowerSaving = (seconds == 0) ? false : true;
+            PowerSaving = (seconds != 0);
             Link.Write(command);
             return true;
         }
@@ -541,7 +540,7 @@ namespace CVABackEnd
             }
             // 2.88/700 volts per count. Example: a raw reading of 1000 gives about 4.11 V.
             BatteryLevelVoltage = (2.88 * RawStatus[0]) / 700.0;
-            BatteryCharging = ((RawStatus[1] & 0x8000) == 0x8000) ? true : false;
+            BatteryCharging = ((RawStatus[1] & 0x8000) == 0x8000);
             FirmwareVersion = RawStatus[1] & 0x7fff;
             UsedGainIndex = RawStatus[2];
         }
@@ -549,9 +548,9 @@ namespace CVABackEnd
         public double[] Synthesize(int Count, double fs, double fa, double Amplitude)
         {
             int x;
-            double Nyq = (double) fs/2.0;
-            double fa1 = (double)fa;
-            double T = 1.0/(double) fs;
+            double Nyq = fs/2.0;
+            double fa1 = fa;
+            double T = 1.0/fs;
             if (fa1 > Nyq)
             {
                 // A frequency above Nyquist is folded back as its alias. Example: with fs=1000,
@@ -559,7 +558,7 @@ namespace CVABackEnd
                 fa1 = Nyq - (fa1 - Nyq);
             }
 
-            double TT = 1.0/(double) fa1;
+            double TT = 1.0/fa1;
             double F = TT/T;
 
             double[] SynthData = new double[Count];

@@ -82,11 +82,8 @@ namespace CVABackEnd
 
         public static int FMaxValue(FMaxEnum fmax)
         {
-            int Index = "FM_".Length;
-            int result;
             // Example: FM_20000 gives 20000. An unnamed cast value would make the parse throw.
-            result = int.Parse(fmax.ToString().Substring(Index));
-            return (result);
+            return int.Parse(fmax.ToString().Substring("FM_".Length));
         }
 
     }

@@ -99,7 +99,7 @@ namespace CVABackEnd
             for (int i = 0; i < aPanWidth; i++)
             {
                 // get raw double value
-                plotData = (double)aData[startIndex + i];
+                plotData = aData[startIndex + i];
 
                 // plot next
                 nextPoint = Plotting.GetPointFromPlotPoint(bitmap, i, aPanWidth - 1, plotData, aGain, 0.0, 1.0);
@@ -138,7 +138,7 @@ namespace CVABackEnd
 
             } // for
 
-            aPictureBox.Image = (Image)bitmap;
+            aPictureBox.Image = bitmap;
             graphics.Dispose();
 
             // Returns the pan centre unchanged. The cursor and harmonic arguments are not used
@@ -188,7 +188,7 @@ namespace CVABackEnd
                     continue;
 
                 // plot next
-                toPoint = Plotting.GetPointFromPlotPoint(bitmap, i, aPanWidth - 1, (double)aData[startIndex + i], aGain, -1.5, 1.5);
+                toPoint = Plotting.GetPointFromPlotPoint(bitmap, i, aPanWidth - 1, aData[startIndex + i], aGain, -1.5, 1.5);
 
                 // When the cursor is in view, the result is its pixel X and aSpectralCursorY gets
                 // its pixel Y. Otherwise the pan centre is returned.
@@ -224,7 +224,7 @@ namespace CVABackEnd
 
             } // for
 
-            aPictureBox.Image = (Image)bitmap;
+            aPictureBox.Image = bitmap;
             graphics.Dispose();
 
             return result;
@@ -269,7 +269,7 @@ namespace CVABackEnd
                     continue;
 
                 // plot next
-                toPoint = Plotting.GetPointFromPlotPoint(bitmap, i, aPanWidth - 1, (double)aData[startIndex + i], aGain, 0.0, 1.0);
+                toPoint = Plotting.GetPointFromPlotPoint(bitmap, i, aPanWidth - 1, aData[startIndex + i], aGain, 0.0, 1.0);
 
                 if ((startIndex + i) == aCursorX)
                 {
@@ -301,7 +301,7 @@ namespace CVABackEnd
 
             } // for
 
-            aPictureBox.Image = (Image)bitmap;
+            aPictureBox.Image = bitmap;
             graphics.Dispose();
 
             return result;

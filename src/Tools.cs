@@ -323,9 +323,8 @@ namespace CVABackEnd
         {
             // finds peak abs value
             double peak = 0.0;
-            foreach (double dvalue in values)
+            foreach (double value in values)
             {
-                double value = (double) dvalue;
                 double symetric = Math.Abs(value);
                 if (symetric > peak)
                 {
@@ -342,9 +341,8 @@ namespace CVABackEnd
         {
             // finds rms
             double rms = 0.0;
-            foreach (double dvalue in values)
+            foreach (double value in values)
             {
-                double value = (double) dvalue;
                 rms += (value * value);
             }
             return Math.Sqrt(rms / values.Length);
@@ -461,7 +459,7 @@ namespace CVABackEnd
                 to[index + item] = ByteItemsToInt(from, offset, i);
                 item++;
             }
-            return (int)(count / 4);
+            return count / 4;
         }
 
         /// <summary>
