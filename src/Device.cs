@@ -112,7 +112,7 @@ namespace CVABackEnd
             PacketBuffer = new byte[PacketLength];
             PacketIndex = 0;
 
-            SampleRate = 76800;
+            SampleRate = Tools.FrontEndSamplingFrequency;
             SampleCount = 4096;
 
             AutorangeGainIndex = -1;
