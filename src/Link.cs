@@ -158,7 +158,7 @@ namespace CVABackEnd
 		private Socket Port;
 
 		private static string RN171Welcome = "*Hello*";
-		private byte[] tmp = new byte[RN171Welcome.Length];
+		private byte[] WelcomeBuffer = new byte[RN171Welcome.Length];
 
 		public DeviceLinkTCP(string connectionProperties) : base(connectionProperties) 
 		{
@@ -182,7 +182,7 @@ namespace CVABackEnd
 
 				// first we need to clear out the Welcome message, eg '*Hello*'
 
-				Port.Receive(tmp);
+				Port.Receive(WelcomeBuffer);
 
 				// From here Receive returns at once; with no data it throws, which Read turns into
 				// 0.
